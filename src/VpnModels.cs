@@ -1,0 +1,31 @@
+using System.Text.Json.Serialization;
+
+namespace ValroNo.Core;
+
+/// <summary>
+/// A single component missing from the local PC environment.
+/// </summary>
+public sealed record VpnSetupIssue(SetupComponent Component, string Message);
+
+/// <summary>
+/// Server location option.
+/// </summary>
+public sealed record LocationInfo(string Id, string Name, string CountryCode, string City, bool Available);
+
+/// <summary>
+/// Snapshot of the client's current connection state.
+/// </summary>
+public sealed record ClientSnapshot(
+    string State,
+    string Message,
+    string? ServerName = null,
+    string? AssignedIp = null,
+    long BytesIn = 0,
+    long BytesOut = 0,
+    DateTimeOffset? ConnectedAt = null);
+
+/// <summary>
+/// Message passed to the background connection engine; Type names its kind, and any field a message
+/// leaves unset keeps its default of null, or 0 for ProcessId.
+/// </summary>
+internal sealed record EngineMessage(string Type, string? Nonce = null, VpnLaunchRequest? Request = null, VpnStatus? Status = null, int ProcessId = 0);
