@@ -7,10 +7,18 @@ namespace ValroNo.Core;
 /// </summary>
 public sealed record VpnSetupIssue(SetupComponent Component, string Message);
 
+public enum SetupComponent { Engine, NetworkDriver }
+
 /// <summary>
 /// Server location option.
 /// </summary>
 public sealed record LocationInfo(string Id, string Name, string CountryCode, string City, bool Available);
+
+public sealed record LocationResponse(IReadOnlyList<LocationInfo> Locations);
+
+public sealed record Enrollment(string Token);
+
+public sealed record LeaseResponse(string LeaseId, string ServerName, string Profile, string Username, string Password);
 
 /// <summary>
 /// Snapshot of the client's current connection state.
