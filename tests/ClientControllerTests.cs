@@ -10,10 +10,14 @@ public class ClientControllerTests
     private static ClientController Controller(StubOrigin api, string store) =>
         new(new SecureOpenVpnEngine(), new ClientApi(api), new CredentialStore(store));
 
-    private static async Task<ClientController> Activated(StubOrigin api)
+    // xunit makes a new instance for each test, so this is the last snapshot of that test's controller.
+    private ClientSnapshot? _last;
+
+    private async Task<ClientController> Activated(StubOrigin api)
     {
         var controller = Controller(api, Path.GetTempFileName());
         await controller.ActivateAsync("TEST-CODE");
+        controller.Changed += (_, snapshot) => _last = snapshot;
         return controller;
     }
 
@@ -59,14 +63,12 @@ public class ClientControllerTests
     {
         var api = new StubOrigin();
         await using var controller = await Activated(api);
-        ClientSnapshot? last = null;
-        controller.Changed += (_, snapshot) => last = snapshot;
         await controller.ConnectAsync("fra");
-        Assert.Equal(("connected", "fra.stub"), (last?.State, last?.ServerName));
-        Assert.Matches(@"^10\.89\.0\.\d+$", last?.AssignedIp);
+        Assert.Equal(("connected", "fra.stub"), (_last?.State, _last?.ServerName));
+        Assert.Matches(@"^10\.89\.0\.\d+$", _last?.AssignedIp);
 
         await controller.DisconnectAsync();
-        Assert.Equal("disconnected", last?.State);
+        Assert.Equal("disconnected", _last?.State);
         Assert.EndsWith("/report {\"outcome\":\"disconnected\"}", api.Sent.Last());
     }
 
@@ -84,12 +86,10 @@ public class ClientControllerTests
     {
         var api = new StubOrigin();
         await using var controller = await Activated(api);
-        ClientSnapshot? last = null;
-        controller.Changed += (_, snapshot) => last = snapshot;
         await controller.ConnectAsync("ams");
         Process.Start("pkill", "-KILL -f management-client").WaitForExit();
 
-        await Until(() => api.Sent.Count(r => r.EndsWith("/leases {\"location_id\":\"ams\"}")) == 2 && last?.State == "connected");
+        await Until(() => api.Sent.Count(r => r.EndsWith("/leases {\"location_id\":\"ams\"}")) == 2 && _last?.State == "connected");
         Assert.Contains(api.Sent, r => r.EndsWith("/report {\"outcome\":\"network_error\"}"));
     }
 }
