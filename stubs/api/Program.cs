@@ -15,6 +15,9 @@ var locations = settings.GetSection("Locations").Get<Location[]>()!;
 var credentials = Path.GetFullPath(settings["CredentialsFolder"]!);
 if (Directory.Exists(credentials)) { Directory.Delete(credentials, true); }
 Directory.CreateDirectory(credentials);
+// Every lease gets the same client profile for stubs/vpn; stubs/run makes its certificate before this starts.
+var profile = $"client\ndev tun\nproto udp\nremote {settings["VpnRemote"]}\nnobind\nverb 3\n" +
+    $"<ca>\n{File.ReadAllText(settings["VpnCertificate"]!)}</ca>\n";
 // Device token to whether it is paused for administrator review.
 var devices = new ConcurrentDictionary<string, bool>();
 var leases = new ConcurrentDictionary<string, (string Device, string Username)>();
@@ -43,8 +46,6 @@ secured.MapPost("leases", (LeaseRequest body, HttpContext http) =>
     var location = locations.FirstOrDefault(l => l.Id == body.LocationId);
     if (location is null) { return Results.UnprocessableEntity(); }
     if (!location.Available) { return Results.StatusCode(StatusCodes.Status503ServiceUnavailable); }
-    var profile = $"client\ndev tun\nproto udp\nremote {settings["VpnRemote"]}\nnobind\nverb 3\n" +
-        $"<ca>\n{File.ReadAllText(settings["VpnCertificate"]!)}</ca>\n";
     var lease = new Lease(NewSecret(), $"{location.Id}.stub", profile, "u" + NewSecret(), NewSecret());
     File.WriteAllText(Path.Combine(credentials, lease.Username), lease.Password);
     leases[lease.LeaseId] = (device, lease.Username);
