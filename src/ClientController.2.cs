@@ -132,7 +132,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // DisconnectAsync awaits it.
             _monitor = MonitorAsync(locationId, _session);
         }
-        catch (OperationCanceledException)
+        // A request past ClientApi's deadline is cancelled too, but it is an error below, not a cancel.
+        catch (OperationCanceledException) when (_session!.IsCancellationRequested)
         {
             await ReleaseAsync("disconnected");
             _session?.Dispose(); _session = null;
@@ -164,7 +165,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 if (_lease is { } lease) { await _api.HeartbeatAsync(lease.LeaseId, "connecting", ct); }
             }
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch { await _engine.StopAsync(); }
     }
 

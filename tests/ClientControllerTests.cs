@@ -8,7 +8,7 @@ namespace ValroNo.Core.Tests;
 public class ClientControllerTests
 {
     private static ClientController Controller(StubOrigin api, string store) =>
-        new(new SecureOpenVpnEngine(), new ClientApi(api), new CredentialStore(store));
+        new(new SecureOpenVpnEngine(), new ClientApi(api, TimeSpan.FromSeconds(5)), new CredentialStore(store));
 
     // xunit makes a new instance for each test, so this is the last snapshot of that test's controller.
     private ClientSnapshot? _last;
@@ -63,6 +63,11 @@ public class ClientControllerTests
     {
         var api = new StubOrigin();
         await using var controller = await Activated(api);
+        api.Stalled = "/leases";
+        await Assert.ThrowsAsync<ClientOperationException>(() => controller.ConnectAsync("fra"));
+        Assert.Equal("error", _last?.State);
+
+        api.Stalled = null;
         await controller.ConnectAsync("fra");
         Assert.Equal(("connected", "fra.stub"), (_last?.State, _last?.ServerName));
         Assert.Matches(@"^10\.89\.0\.\d+$", _last?.AssignedIp);

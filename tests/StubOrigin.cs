@@ -11,11 +11,14 @@ sealed class StubOrigin(bool tamperPassword = false) : DelegatingHandler(new Htt
     private static readonly Uri Origin = new("http://127.0.0.1:5080/");
 
     public ConcurrentQueue<string> Sent { get; } = new();
+    // Requests whose path ends with this get no answer, so they run into ClientApi's deadline.
+    public string? Stalled { get; set; }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         request.RequestUri = new Uri(Origin, request.RequestUri!.PathAndQuery);
         Sent.Enqueue($"{request.RequestUri.AbsolutePath} {(request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct))}");
+        if (Stalled is { } stalled && request.RequestUri.AbsolutePath.EndsWith(stalled)) { await Task.Delay(Timeout.Infinite, ct); }
         var response = await base.SendAsync(request, ct);
         // A lease whose password no longer matches is one that the VPN server must reject.
         if (tamperPassword && request.RequestUri.AbsolutePath.EndsWith("/leases"))
