@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http;
-using System.Security.Principal;
 
 namespace ValroNo.Core;
 
