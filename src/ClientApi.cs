@@ -131,7 +131,7 @@ public sealed class ClientApi : IDisposable
         // An empty 2xx body is only accepted for JsonElement results (heartbeat and report); any
         // other type still goes to the deserializer, which throws on empty input.
         if (payload.Length == 0 && typeof(T) == typeof(JsonElement))
-            return (T)(object)JsonSerializer.SerializeToElement(new { }, null as JsonSerializerOptions);
+            return (T)(object)JsonSerializer.SerializeToElement(new { });
         var value = JsonSerializer.Deserialize<T>(payload, Json);
         // A literal JSON null deserializes to null and is treated as an invalid response rather
         // than returned.

@@ -37,7 +37,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         _engine.StatusChanged += EngineChanged;
     }
 
-    public ClientController() : this(new SecureOpenVpnEngine(), new ClientApi(null), new CredentialStore())
+    public ClientController() : this(new SecureOpenVpnEngine(), new ClientApi(), new CredentialStore())
     {
     }
 
