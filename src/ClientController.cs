@@ -18,7 +18,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     private LeaseResponse? _lease;
     private string? _token;
     private string _engineState = "disconnected";
-    private ClientSnapshot _snapshot = new("disconnected", "Your VPN is disconnected.", null, null, 0, 0, null);
+    private ClientSnapshot _snapshot = new("disconnected", "Your VPN is disconnected.");
     private bool _disposed;
 
     public bool AutoReconnect { get; set; } = true;
@@ -84,18 +84,18 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // 150-character limit.
             if (string.IsNullOrWhiteSpace(activationCode) || activationCode.Length > 150)
             { throw new ArgumentException("Enter a valid activation code from your administrator."); }
-            Publish(new ClientSnapshot("activating", "Activating this Windows device…", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("activating", "Activating this Windows device…"));
             var enrollment = await _api.EnrollAsync(activationCode.Trim(), cancellationToken);
             // The token is persisted before it is used in memory, so a failing Save leaves the
             // previous token active.
             _store.Save(enrollment.Token);
             _token = enrollment.Token;
             _api.Token = _token;
-            Publish(new ClientSnapshot("ready", "Device activated. Choose a location and connect.", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("ready", "Device activated. Choose a location and connect."));
         }
         catch (Exception ex)
         {
-            Publish(new ClientSnapshot("error", Friendly(ex), null, null, 0, 0, null));
+            Publish(new ClientSnapshot("error", Friendly(ex)));
             throw new ClientOperationException(Friendly(ex));
         }
         finally
@@ -124,7 +124,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (!IsEngineInstalled) { throw new InvalidOperationException("Install the official OpenVPN Community driver and engine before connecting."); }
             // Linked, so both the caller's token and DisconnectAsync's Cancel end the attempt.
             _session = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            Publish(new ClientSnapshot("connecting", "Finding an available connection…", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("connecting", "Finding an available connection…"));
             await ConnectAttemptAsync(locationId, _session.Token);
             // The monitor is not awaited here. It runs until the session is cancelled, and
             // DisconnectAsync awaits it.
@@ -135,7 +135,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             await ReleaseAsync("disconnected");
             _session?.Dispose(); _session = null;
-            Publish(new ClientSnapshot("disconnected", "Connection cancelled. Your VPN is disconnected.", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("disconnected", "Connection cancelled. Your VPN is disconnected."));
         }
         catch (Exception ex)
         {
@@ -145,7 +145,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             _session?.Dispose(); _session = null;
             // A 401 means the device token is no longer accepted, so IsActivated turns false.
             if (ex is ApiException { StatusCode: HttpStatusCode.Unauthorized }) { ForgetToken(); }
-            Publish(new ClientSnapshot("error", Friendly(ex), null, null, 0, 0, null));
+            Publish(new ClientSnapshot("error", Friendly(ex)));
             throw new ClientOperationException(Friendly(ex));
         }
         finally { _operations.Release(); }
@@ -199,11 +199,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // Awaiting the monitor keeps it from racing ReleaseAsync. Its exceptions are ignored.
             if (_monitor is not null) { try { await _monitor; } catch { } _monitor = null; }
-            Publish(new ClientSnapshot("disconnecting", "Closing the VPN connection…", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("disconnecting", "Closing the VPN connection…"));
             // Local VPN teardown first so a hung HTTP report can never leave
             // the desktop wedged on a Disconnect button.
             await ReleaseAsync("disconnected"); _session?.Dispose(); _session = null;
-            Publish(new ClientSnapshot("disconnected", "Your VPN is disconnected.", null, null, 0, 0, null));
+            Publish(new ClientSnapshot("disconnected", "Your VPN is disconnected."));
         }
         finally { _operations.Release(); }
     }
@@ -217,7 +217,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         // Disconnect completes first so the lease is reported while the token still authenticates.
         await DisconnectAsync(); ForgetToken();
-        Publish(new ClientSnapshot("disconnected", "Device access removed from this PC. An administrator can revoke the device in the panel.", null, null, 0, 0, null));
+        Publish(new ClientSnapshot("disconnected", "Device access removed from this PC. An administrator can revoke the device in the panel."));
     }
 
     private static string Friendly(Exception ex) => ex switch
