@@ -159,7 +159,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 // Sends a heartbeat every 30 s while a lease exists. Any failure other than
                 // cancellation stops the engine.
-                await Task.Delay(TimeSpan.FromSeconds(30), ct);
+                await Task.Delay(HeartbeatInterval, ct);
                 if (_lease is { } lease) { await _api.HeartbeatAsync(lease.LeaseId, "connecting", ct); }
             }
         }
